@@ -46,21 +46,25 @@ static class Launcher {
             // Hashing read the stream to its end, so it must be rewound before the zip can read
             // it.
             main.Position = 0;
-            using (ZipArchive zip = new ZipArchive(main, ZipArchiveMode.Read))
-                foreach (ZipArchiveEntry e in zip.Entries) {
-                    string p = Path.GetFullPath(Path.Combine(tmp, e.FullName));
-                    // Appending the separator makes the prefix check reject a path like tmpX as
-                    // well as entries that climb out through "..".
-                    if (!p.StartsWith(tmp + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("程序包路径不正确。");
-                    Directory.CreateDirectory(Path.GetDirectoryName(p));
-                    // Without an overwrite flag, a duplicate entry name throws here.
-                    e.ExtractToFile(p);
-                }
-            if (!Ready(tmp)) throw new InvalidDataException("内置运行文件缺失。");
+            // A failed extraction deletes its temporary folder before the error is passed on.
+            try {
+                using (ZipArchive zip = new ZipArchive(main, ZipArchiveMode.Read))
+                    foreach (ZipArchiveEntry e in zip.Entries) {
+                        string p = Path.GetFullPath(Path.Combine(tmp, e.FullName));
+                        // Appending the separator makes the prefix check reject a path like tmpX as
+                        // well as entries that climb out through "..".
+                        if (!p.StartsWith(tmp + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("程序包路径不正确。");
+                        Directory.CreateDirectory(Path.GetDirectoryName(p));
+                        // Without an overwrite flag, a duplicate entry name throws here.
+                        e.ExtractToFile(p);
+                    }
+                if (!Ready(tmp)) throw new InvalidDataException("内置运行文件缺失。");
+            } catch { Directory.Delete(tmp, true); throw; }
             // If the move fails, for example because another run created the folder first, that
-            // folder is used when complete; otherwise the temporary copy is run.
+            // folder is used when complete and the temporary copy is deleted; otherwise the
+            // temporary copy is run.
             try { Directory.Move(tmp, dir); }
-            catch (IOException) { if (!Ready(dir)) return tmp; }
+            catch (IOException) { if (!Ready(dir)) return tmp; Directory.Delete(tmp, true); }
             return dir;
         }
     }
